@@ -153,7 +153,7 @@ namespace CyleNix.Connection
         );
 
         [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
-        public static extern int WaitForSingleObject(
+        public static extern UInt32 WaitForSingleObject(
           IntPtr hHandle,
           UInt32 dwMilliseconds
         );

@@ -66,7 +66,8 @@ namespace CyleNix.Connection
                 
                 // Connect waits at most 3000 ms; a host that does not answer in that time counts
                 // as a failure.
-                if(!pStream.BeginConnect(_ip,_port, null , null).AsyncWaitHandle.WaitOne(3000, true))
+                // The wait also ends when the attempt is refused, so only a connected socket counts.
+                if(!pStream.BeginConnect(_ip,_port, null , null).AsyncWaitHandle.WaitOne(3000, true) || !pStream.Connected)
                 {
                     pStream.Disconnect(false);
                     pStream = null;
@@ -238,9 +239,9 @@ namespace CyleNix.Connection
                 }
                 //當接收無回應的時候(PollRetryTimes=Retry次數;PollRetryInterval=等待時間)
                 
-                for (int j = 0; j < PollRetryTimes; j++)
+                for (int j = 0; NoBytesRead <= 0 && j < PollRetryTimes; j++)
                 {
-                    // This loop runs on every call, even after the immediate poll above. Each
+                    // This loop runs only when the immediate poll above got nothing. Each
                     // retry sleeps PollRetryInterval ms before polling, and the first readable
                     // poll ends the loop.
                     System.Threading.Thread.Sleep(PollRetryInterval);

@@ -156,6 +156,21 @@ namespace CyleNix.Connection
             }
             return res;
         }
+        //讀取USB打印機的型號名稱, 無法開啟時回傳空字串
+        public static string getUSBPrinterName(string path)
+        {
+            USB usb = new USB(path);
+            if (!usb.OpenPort())
+            {
+                return string.Empty;
+            }
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes("~!T\r\n");
+            usb.SendData(bytes, Convert.ToUInt32(bytes.Length));
+            Thread.Sleep(100);
+            string name = System.Text.Encoding.UTF8.GetString(usb.ReadAllReturnValue()).Replace("\r", "").Replace("\n", "");
+            usb.ClosePort();
+            return name;
+        }
         /// <summary>
         /// Resolves a device instance ID to its USB printer interface path: first device in the
         /// set, first interface, then the two-call SetupDiGetDeviceInterfaceDetail pattern. Returns
