@@ -62,12 +62,7 @@ namespace Fleck
             NetworkStream stream = this.client.GetStream();
             try
             {
-                if (!this.Handshake(stream))
-                {
-                    this.client.Close();
-                    this.closed(this);
-                    return;
-                }
+                if (!this.Handshake(stream)) return;
                 this.socket = WebSocketProtocol.CreateFromStream(stream, true, null, TimeSpan.FromSeconds(30));
                 this.OnOpen();
                 byte[] buffer = new byte[4096];
@@ -93,9 +88,12 @@ namespace Fleck
             {
                 FleckLog.Debug("Connection dropped", ex);
             }
-            this.client.Close();
-            this.closed(this);
-            if (this.socket != null) this.OnClose();
+            finally
+            {
+                this.client.Close();
+                this.closed(this);
+                if (this.socket != null) this.OnClose();
+            }
         }
 
         // Reads the HTTP upgrade request and answers it; false where it is no WebSocket upgrade.
