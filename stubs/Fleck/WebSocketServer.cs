@@ -53,7 +53,7 @@ namespace Fleck
                 }
                 catch (Exception ex)
                 {
-                    if (this.disposed) return;
+                    if (this.disposed || ex is ThreadAbortException) return;
                     FleckLog.Error("Listener socket is closed", ex);
                     if (this.RestartAfterListenError)
                     {
