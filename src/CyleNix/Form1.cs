@@ -85,6 +85,7 @@ namespace CyleNix
             });
             this.components = new System.ComponentModel.Container();
             this.notifyIcon1 = new NotifyIcon(this.components);
+            this.components.Add(this.notifyIcon1); // Mono 的 NotifyIcon(IContainer) 不會自行加入, 關閉時才會 Dispose
             this.notifyIcon1.Icon = Resources.solvofen;
             this.notifyIcon1.ContextMenu = this.contextMenu1;
         }
