@@ -791,6 +791,7 @@ namespace CyleNix
                 this.NetPort = change_Port.Port;
                 this.server_start();
             }
+            change_Port.Dispose();
         }
 
         private void menuItem_about_Click(object Sender, EventArgs e)
