@@ -75,6 +75,22 @@ namespace CyleNix.Tests
         }
 
         [Fact]
+        public void A_batch_closes_the_port_it_leaves_for_another_and_the_one_open_at_its_end()
+        {
+            this.UsbPrinter("USB#VID_1203&PID_0230#A1", "TTP-244 Pro", "@@@@");
+            // each connection the printer stand-in holds is an open file of its process
+            var connections = "/proc/" + this.printers[0].Id + "/fd";
+            var idle = Directory.GetFileSystemEntries(connections).Length;
+
+            var answers = TestHost.Ask("{\"functions_inorder\":[{\"openport_usb\":\"\"},{\"sendcommand\":\"CLS\\r\\n\"}," +
+                "{\"openport_usb\":\"\"},{\"sendcommand\":\"PRINT 1\\r\\n\"}]}");
+
+            Assert.Equal(new[] { "Finished" }, answers);
+            for (var i = 0; i < 50 && Directory.GetFileSystemEntries(connections).Length > idle; i++) Thread.Sleep(100);
+            Assert.Equal(idle, Directory.GetFileSystemEntries(connections).Length);
+        }
+
+        [Fact]
         public void A_listed_driver_printer_takes_the_commands_and_an_unlisted_one_nothing()
         {
             var label = Path.Combine(this.host, "printers", "Office Label");

@@ -19,8 +19,11 @@ namespace CyleNix.Tests
         [Fact]
         public void Every_printer_command_reaches_the_printer_in_order()
         {
-            var pcx = Path.GetTempFileName();
+            // downloadpcx reads files in the program's folder only
+            var pcx = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LOGO.PCX");
             File.WriteAllBytes(pcx, new byte[] { 10, 5, 1, 0, 255 });
+            var outside = Path.GetTempFileName();
+            File.WriteAllText(outside, "not for the printer");
             using (var printer = new FakePrinter())
             {
                 var answers = TestHost.Ask("{\"functions_inorder\":[" + Open(printer) + "," +
@@ -29,7 +32,8 @@ namespace CyleNix.Tests
                     "{\"barcode\":\"10,10,\\\"128\\\",48,1,0,2,2,\\\"123\\\"\"},{\"printerfont\":\"10,80,\\\"3\\\",0,1,1,\\\"ABC\\\"\"}," +
                     "{\"printlabel\":\"1,1\"},{\"formfeed\":\"\"},{\"nobackfeed\":\"\"}," +
                     "{\"sendUint8Array\":\"" + Convert.ToBase64String(Encoding.ASCII.GetBytes("HOME\r\n")) + "\"}," +
-                    "{\"downloadpcx\":\"" + pcx + ",LOGO.PCX\"},{\"windowsfont\":\"5,6,24,0,0,0,Arial,Hi\"}," +
+                    "{\"downloadpcx\":\"" + pcx + ",LOGO.PCX\"},{\"downloadpcx\":\"" + outside + ",OUT.PCX\"}," +
+                    "{\"windowsfont\":\"5,6,24,0,0,0,Arial,Hi\"}," +
                     "{\"closeport\":\"\"}]}");
 
                 Assert.Equal(new[] { "Finished" }, answers);

@@ -147,6 +147,7 @@ namespace CyleNix
         public string parse_json(IWebSocketConnection socket, string raw_data)
         {
             var ret = "fail";
+            IO_Interface intf = null;
             try
             {
                 var data = JObject.Parse(raw_data);
@@ -168,7 +169,6 @@ namespace CyleNix
                     }
                     else if (data.ContainsKey("functions_inorder"))
                     {
-                        IO_Interface intf = null;
                         foreach (var inorder in data["functions_inorder"].AsJEnumerable())
                         {
                             if (inorder.Type == JTokenType.Object && ((JObject) inorder).Count > 0 &&
@@ -179,6 +179,7 @@ namespace CyleNix
                                 {
                                     case "openport_usb":
                                     {
+                                        if (intf != null && intf.IsConnect) intf.ClosePort();
                                         if (intf != null) intf = null;
                                         if (((JProperty) (inorder.First)).Value.ToString().Equals(""))
                                         {
@@ -215,6 +216,7 @@ namespace CyleNix
                                         break;
                                     case "openport_net":
                                     {
+                                        if (intf != null && intf.IsConnect) intf.ClosePort();
                                         if (intf != null) intf = null;
                                         var str_ip_port = ((JProperty) (inorder.First)).Value.ToString().Split(',');
                                         if (str_ip_port.Length != 2 || !Parser.IsIP(str_ip_port[0]) ||
@@ -232,6 +234,7 @@ namespace CyleNix
                                         break;
                                     case "openport_driver":
                                     {
+                                        if (intf != null && intf.IsConnect) intf.ClosePort();
                                         if (intf != null) intf = null;
                                         var text2 = ((JProperty) (inorder.First)).Value.ToString();
                                         if (!this.driver_names.Contains(text2.Replace("\\", "\\\\")))
@@ -368,6 +371,10 @@ namespace CyleNix
                                             .Substring(
                                                 ((JProperty) (inorder.First)).Value.ToString().LastIndexOf(',') +
                                                 1);
+                                        // 檔案只限本程式的資料夾內
+                                        var folder = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                                        text = Path.GetFullPath(Path.Combine(folder, text));
+                                        if (!text.StartsWith(folder, StringComparison.OrdinalIgnoreCase)) continue;
                                         if (!File.Exists(text)) continue;
                                         var file = File.ReadAllBytes(text);
                                         var command = "DOWNLOAD F, \"" + file_name + "\"," + file.Length + ",";
@@ -670,6 +677,11 @@ namespace CyleNix
             {
                 Console.WriteLine(ex.StackTrace);
                 return ret;
+            }
+            finally
+            {
+                // 批次結束或中途出錯時, 關閉仍開著的 port
+                if (intf != null && intf.IsConnect) intf.ClosePort();
             }
 
             return "success";

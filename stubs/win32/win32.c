@@ -18,6 +18,7 @@
 
 #define ERROR_INSUFFICIENT_BUFFER 122
 #define ERROR_NO_MORE_ITEMS 259
+#define ERROR_OPERATION_ABORTED 995
 #define ERROR_IO_PENDING 997
 #define WAIT_TIMEOUT 258
 
@@ -132,6 +133,14 @@ uint32_t WaitForSingleObject(intptr_t handle, uint32_t milliseconds)
 int CancelIo(intptr_t handle)
 {
     return 1;
+}
+
+/* Nothing here stays pending, so the only result to fetch is that of a cancelled read */
+int GetOverlappedResult(intptr_t handle, void *overlapped, uint32_t *transferred, int wait)
+{
+    *transferred = 0;
+    errno = ERROR_OPERATION_ABORTED;
+    return 0;
 }
 
 int CloseHandle(intptr_t handle)

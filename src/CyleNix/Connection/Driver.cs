@@ -164,10 +164,11 @@ namespace CyleNix.Connection
                 Marshal.Copy(pData, 0, pBytes, dwCount);
 
                 //驗證開啟狀況
+                EndPagePrinter(iHandle);
                 if (StartPagePrinter(iHandle))
                 {
-                    // Each call starts a new page before writing, and the write happens only if
-                    // that succeeds.
+                    // Each call ends the open page and starts a new one before writing, and the
+                    // write happens only if that succeeds.
                     WritePrinter(iHandle, pBytes, dwCount, out dwWritten);
                 }
 

@@ -313,7 +313,8 @@ namespace CyleNix.Connection
         /// <summary>
         /// Writes Length bytes of pData in one overlapped WriteFile. Returns Length only when every
         /// byte was written; partial writes, errors and timeouts return 0. A manual-reset event is
-        /// created per call and closed before the normal return.
+        /// created per call and closed before the normal return. pData stays pinned, and a
+        /// cancelled write is waited out, until then.
         /// </summary>
         public override int SendData(byte[] pData, uint Length)
         {
@@ -323,6 +324,8 @@ namespace CyleNix.Connection
                 NativeOverlapped aLapped = new NativeOverlapped();
                 uint nBytesWrite = 0;
                 aLapped.EventHandle = CreateEvent(IntPtr.Zero, true, false, null);
+                // 非同步寫入完成前 pData 不可被 GC 移動
+                GCHandle pinned = GCHandle.Alloc(pData, GCHandleType.Pinned);
 
                 //非同步傳送
                 if (WriteFile(iHandle, pData, Length, ref nBytesWrite, ref aLapped))
@@ -370,6 +373,8 @@ namespace CyleNix.Connection
                             default:
                                 {
                                     CancelIo(iHandle);
+                                    // 等取消完成, 之後才關閉事件並放開 pData
+                                    GetOverlappedResult(iHandle, ref aLapped, out nBytesWrite, true);
                                     nBytesWrite = 0;
                                     break;
                                 }
@@ -381,6 +386,7 @@ namespace CyleNix.Connection
                     }
                 }
                 CloseHandle(aLapped.EventHandle);
+                pinned.Free();
                 return Convert.ToInt32(nBytesWrite);
             }
             catch
@@ -392,20 +398,22 @@ namespace CyleNix.Connection
 
 
         /// <summary>
-        /// Consumes up to Length bytes and returns how many. Each GetUsbByte call replaces pData
-        /// with TmpBuffer from the current read position to its end, so afterwards pData starts at
-        /// the last byte consumed.
+        /// Consumes up to Length bytes and returns how many. pData is resized to Length and
+        /// filled from index 0; each GetUsbByte call hands back the next byte at index 0 of temp.
         /// </summary>
         protected override int ReadData(ref byte[] pData, uint Length)
         {
             int nRead = 0;
+            byte[] temp = new byte[] { };
+            Array.Resize<byte>(ref pData, Convert.ToInt32(Length));
 
             while (Length > 0)
             {
-                if (!GetUsbByte(ref pData))
+                if (!GetUsbByte(ref temp))
                 {
                     break;
                 }
+                pData[nRead] = temp[0];
                 nRead++;
                 Length -= 1;
             }
@@ -449,8 +457,8 @@ namespace CyleNix.Connection
         /// <summary>
         /// Refills the ring with one ReadFile of up to SEND_BLOCK bytes, making up to USBRetryCount
         /// (3) attempts. A pending read is waited on for 10 ms, so an idle device costs about 30
-        /// ms. With CancelFlag, a read still pending after the wait is cancelled before the next
-        /// attempt. Returns true only if bytes arrived.
+        /// ms. With CancelFlag, a read still pending after the wait is cancelled, and the cancel
+        /// waited out, before the next attempt. Returns true only if bytes arrived.
         /// </summary>
         private bool UsbReadDataToBuffer(bool CancelFlag)
         {
@@ -459,6 +467,8 @@ namespace CyleNix.Connection
                 NativeOverlapped aLapped = new NativeOverlapped();
                 uint nBytesRead = 0;
                 byte[] buffer = new byte[SEND_BLOCK];
+                // 非同步讀取完成前 buffer 不可被 GC 移動
+                GCHandle pinned = GCHandle.Alloc(buffer, GCHandleType.Pinned);
 
                 int retrytimes = USBRetryCount;
                 bool done = false;
@@ -500,6 +510,12 @@ namespace CyleNix.Connection
                         if (CancelFlag)
                         {
                             CancelIo(iHandle);
+                            // 等取消完成才重用 buffer 與 aLapped; 取消前已讀完的資料照收
+                            if (GetOverlappedResult(iHandle, ref aLapped, out nBytesRead, true))
+                            {
+                                done = true;
+                                break;
+                            }
                         }
                     }
                 }
@@ -523,6 +539,7 @@ namespace CyleNix.Connection
                 }
                 UsbLength += Convert.ToInt32(nBytesRead);
                 CloseHandle(aLapped.EventHandle);
+                pinned.Free();
                 if (nBytesRead != 0)
                 {
                     return true;
